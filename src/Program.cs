@@ -1,0 +1,146 @@
+using System;
+using System.Net;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+
+namespace Selvolio
+{
+    class Program
+    {
+        static string currentDir;
+        
+        static void Main(string[] args)
+        {
+            // All paths are taken relative to this executable's folder, not the working directory.
+            currentDir = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+
+            string CommonNetFrameworkHttpUrl = "https://dotnetcli.azureedge.net/dotnet/Runtime/7.0.3/dotnet-runtime-7.0.3-win-x86.zip";
+            string DesktopNetFrameworkHttpUrl = "https://dotnetcli.azureedge.net/dotnet/WindowsDesktop/7.0.3/windowsdesktop-runtime-7.0.3-win-x86.zip";
+            string WebViewFrameworkHttpUrl = "https://msedge.sf.dl.delivery.mp.microsoft.com/filestreamingservice/files/072d6e58-f723-466f-93af-73feb9f5938c/Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86.cab";
+
+            // These file names must match the ones hard-coded in the cmd arguments in uncab, or
+            // the rename and del steps miss them.
+            string CommonNetFrameworkZipPath = currentDir + "\\soarlib1.zip";
+            string DesktopNetFrameworkZipPath = currentDir + "\\soarlib2.zip";
+            string WebViewFrameworkZipPath = currentDir + "\\soarlib3.cab";
+
+            Console.WriteLine("下載(1/3)");
+            if (!Directory.Exists(currentDir + "\\soarlib\\shared\\Microsoft.NETCore.App"))
+            {
+                DownloadHttpFile(CommonNetFrameworkHttpUrl, CommonNetFrameworkZipPath);
+            }
+            Console.WriteLine("下載(2/3)");
+            if (!Directory.Exists(currentDir + "\\soarlib\\shared\\Microsoft.WindowsDesktop.App"))
+            {
+                DownloadHttpFile(DesktopNetFrameworkHttpUrl, DesktopNetFrameworkZipPath);
+            }
+            Console.WriteLine("下載(3/3)");
+            if (!Directory.Exists(currentDir + "\\WebView2"))
+            {
+                DownloadHttpFile(WebViewFrameworkHttpUrl, WebViewFrameworkZipPath);
+            }
+
+            Console.WriteLine("解壓縮(1/3)");
+            // This repeats the download check, so an archive is unpacked only when it was
+            // downloaded in this run.
+            if (!Directory.Exists(currentDir + "\\soarlib\\shared\\Microsoft.NETCore.App"))
+            {
+                unzip(CommonNetFrameworkZipPath);
+            }
+            Console.WriteLine("解壓縮(2/3)");
+            if (!Directory.Exists(currentDir + "\\soarlib\\shared\\Microsoft.WindowsDesktop.App"))
+            {
+                unzip(DesktopNetFrameworkZipPath);
+            }
+            Console.WriteLine("解壓縮(3/3)");
+            if (!Directory.Exists(currentDir + "\\WebView2"))
+            {
+                uncab();
+            }
+            Console.WriteLine("完成");
+        }
+        #region 文件下载
+        /// <summary>
+        /// HTTP文件下载
+        /// </summary>
+        /// <param name="http_url">下载网址</param>
+        /// <param name="save_url">保存位置</param>
+        static void DownloadHttpFile(string http_url, string save_url)
+        {
+            WebResponse response = null;
+            WebRequest request = WebRequest.Create(http_url);
+            response = request.GetResponse();
+            if (null == response) return;
+            using (Stream net_stream = response.GetResponseStream())
+            {
+                // FileMode.Create overwrites any archive left over from an earlier run.
+                using (Stream local_stream = new FileStream(save_url, FileMode.Create))
+                {
+                    // The read buffer is 33554432 bytes, which is 32 * 1024 * 1024, so 32 MiB.
+                    byte[] bytes = new byte[33554432];
+                    long bytes_read = 0;
+                    int read = net_stream.Read(bytes, 0, bytes.Length);
+                    // Read returns 0 only at the end of the stream. A partial read still writes
+                    // just the bytes it received.
+                    while (read > 0)
+                    {
+                        local_stream.Write(bytes, 0, read);
+                        bytes_read += read;
+                        read = net_stream.Read(bytes, 0, bytes.Length);
+                    }
+                }
+            }
+            response.Close();
+        }
+        #endregion
+        #region 压缩解压
+        /// <summary>
+        /// 解压 .zip
+        /// </summary>
+        /// <param name="path"></param>
+        static void unzip(string path)
+        {
+            string targetDir = currentDir + "\\soarlibTemp";
+            try
+            {
+                // Both zips extract into the same soarlibTemp folder. The second extraction adds
+                // its files beside those of the first.
+                ZipFile.ExtractToDirectory(path, targetDir);
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// 解压 .cab
+        /// </summary>
+        static void uncab()
+        {
+            Process p = new Process();
+            
+            p.StartInfo.FileName = "cmd";
+            p.StartInfo.WorkingDirectory = currentDir;
+            p.StartInfo.UseShellExecute = false;
+            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            p.StartInfo.CreateNoWindow = true;
+            // expand unpacks into currentDir, then the extracted folder is renamed to WebView2 so
+            // the check before the download and unpack steps finds it next run. With &&, the cab
+            // is deleted only if the expand and rename both succeed.
+            p.StartInfo.Arguments = "/C expand soarlib3.cab -F:* \"" + currentDir + "\" && rename \"" + currentDir + "\\Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86\" WebView2 && del \"" + currentDir + "\\soarlib3.cab\"";
+            p.Start();
+
+            p.StartInfo.FileName = "cmd.exe";
+            p.StartInfo.UseShellExecute = false;
+            p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            p.StartInfo.CreateNoWindow = true;
+            // This reuses the same Process object. It moves soarlibTemp to soarlib, the folder the
+            // runtime checks look in, then deletes both zips, each step running only if the one
+            // before it succeeded.
+            p.StartInfo.Arguments = "/C rename \"" + currentDir + "\\soarlibTemp\" soarlib && del \"" + currentDir + "\\soarlib1.zip\" && del \"" + currentDir + "\\soarlib2.zip\"";
+            p.Start();
+        }
+
+        #endregion
+    }
+}
