@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Configuration;
 
 namespace Selvolio
 {
@@ -16,9 +17,9 @@ namespace Selvolio
             // All paths are taken relative to this executable's folder, not the working directory.
             currentDir = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
-            string CommonNetFrameworkHttpUrl = "https://dotnetcli.azureedge.net/dotnet/Runtime/7.0.3/dotnet-runtime-7.0.3-win-x86.zip";
-            string DesktopNetFrameworkHttpUrl = "https://dotnetcli.azureedge.net/dotnet/WindowsDesktop/7.0.3/windowsdesktop-runtime-7.0.3-win-x86.zip";
-            string WebViewFrameworkHttpUrl = "https://msedge.sf.dl.delivery.mp.microsoft.com/filestreamingservice/files/072d6e58-f723-466f-93af-73feb9f5938c/Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86.cab";
+            string CommonNetFrameworkHttpUrl = ConfigurationManager.AppSettings["CommonNetFrameworkHttpUrl"] ?? "https://dotnetcli.azureedge.net/dotnet/Runtime/7.0.3/dotnet-runtime-7.0.3-win-x86.zip";
+            string DesktopNetFrameworkHttpUrl = ConfigurationManager.AppSettings["DesktopNetFrameworkHttpUrl"] ?? "https://dotnetcli.azureedge.net/dotnet/WindowsDesktop/7.0.3/windowsdesktop-runtime-7.0.3-win-x86.zip";
+            string WebViewFrameworkHttpUrl = ConfigurationManager.AppSettings["WebViewFrameworkHttpUrl"] ?? "https://msedge.sf.dl.delivery.mp.microsoft.com/filestreamingservice/files/072d6e58-f723-466f-93af-73feb9f5938c/Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86.cab";
 
             // These file names must match the ones hard-coded in the cmd arguments in uncab, or
             // the rename and del steps miss them.
