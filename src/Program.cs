@@ -56,7 +56,8 @@ namespace Selvolio
                 unzip(DesktopNetFrameworkZipPath);
             }
             Console.WriteLine("解壓縮(3/3)");
-            if (!Directory.Exists(currentDir + "\\WebView2"))
+            // uncab also moves soarlibTemp into soarlib, so it runs when a zip was unpacked as well.
+            if (!Directory.Exists(currentDir + "\\WebView2") || Directory.Exists(currentDir + "\\soarlibTemp"))
             {
                 uncab();
             }
@@ -104,13 +105,18 @@ namespace Selvolio
         static void unzip(string path)
         {
             string targetDir = currentDir + "\\soarlibTemp";
-            try
+            // Both zips extract into the same soarlibTemp folder. The second extraction adds
+            // its files beside those of the first and overwrites the ones they share.
+            using (ZipArchive archive = ZipFile.OpenRead(path))
             {
-                // Both zips extract into the same soarlibTemp folder. The second extraction adds
-                // its files beside those of the first.
-                ZipFile.ExtractToDirectory(path, targetDir);
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    string file = Path.GetFullPath(Path.Combine(targetDir, entry.FullName));
+                    if (!file.StartsWith(Path.GetFullPath(targetDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Outside " + targetDir + ": " + entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    if (entry.Name != "") entry.ExtractToFile(file, true);
+                }
             }
-            catch { }
         }
 
         /// <summary>
@@ -129,17 +135,27 @@ namespace Selvolio
             // the check before the download and unpack steps finds it next run. With &&, the cab
             // is deleted only if the expand and rename both succeed.
             p.StartInfo.Arguments = "/C expand soarlib3.cab -F:* \"" + currentDir + "\" && rename \"" + currentDir + "\\Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86\" WebView2 && del \"" + currentDir + "\\soarlib3.cab\"";
-            p.Start();
+            if (!Directory.Exists(currentDir + "\\WebView2"))
+            {
+                p.Start();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new Exception("cmd " + p.StartInfo.Arguments + " exited with " + p.ExitCode);
+            }
 
             p.StartInfo.FileName = "cmd.exe";
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             p.StartInfo.CreateNoWindow = true;
             // This reuses the same Process object. It moves soarlibTemp to soarlib, the folder the
-            // runtime checks look in, then deletes both zips, each step running only if the one
+            // runtime checks look in, then deletes the zips, each step running only if the one
             // before it succeeded.
-            p.StartInfo.Arguments = "/C rename \"" + currentDir + "\\soarlibTemp\" soarlib && del \"" + currentDir + "\\soarlib1.zip\" && del \"" + currentDir + "\\soarlib2.zip\"";
-            p.Start();
+            p.StartInfo.Arguments = "/C xcopy \"" + currentDir + "\\soarlibTemp\" \"" + currentDir + "\\soarlib\" /E /I /Y /Q && rmdir /S /Q \"" + currentDir + "\\soarlibTemp\" && del \"" + currentDir + "\\soarlib?.zip\"";
+            if (Directory.Exists(currentDir + "\\soarlibTemp"))
+            {
+                p.Start();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new Exception("cmd " + p.StartInfo.Arguments + " exited with " + p.ExitCode);
+            }
         }
 
         #endregion

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -35,9 +34,10 @@ namespace Selvolio.Tests
             return Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray();
         }
 
-        // Serves stubs/cdn from a loopback port, points the copied exe's config at it, and runs the
-        // exe under mono with the stand-in cmd first on PATH. Returns what it printed and asked for.
-        static (string[] Output, string[] Asked) Run(string dir)
+        // Serves stubs/cdn from a loopback port, points the copied exe's config at it (asking for
+        // the file served instead of the archive given), and runs the exe under mono with the
+        // stand-in cmd first on PATH. Returns what it printed and asked for.
+        static (string[] Output, string[] Asked) Run(string dir, string archive = null, string served = null, int exitCode = 0)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -60,6 +60,7 @@ namespace Selvolio.Tests
                     }
                 });
                 string config = File.ReadAllText(Path.Combine(Root, "stubs/Program.exe.config"));
+                if (archive != null) config = config.Replace(archive, served);
                 File.WriteAllText(Path.Combine(dir, "Program.exe.config"), config.Replace("http://127.0.0.1:8000/", url));
 
                 var start = new ProcessStartInfo("mono", "Program.exe") { WorkingDirectory = dir, RedirectStandardOutput = true };
@@ -70,7 +71,7 @@ namespace Selvolio.Tests
                 {
                     var output = process.StandardOutput.ReadToEndAsync();
                     Assert.True(process.WaitForExit(60000));
-                    Assert.Equal(0, process.ExitCode);
+                    Assert.Equal(exitCode, process.ExitCode);
                     Assert.True(output.Wait(60000));
                     return (output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries), asked.ToArray());
                 }
@@ -86,8 +87,6 @@ namespace Selvolio.Tests
 
             Assert.Equal(ProgressLines, output);
             Assert.Equal(new[] { "dotnet-runtime-7.0.3-win-x86.zip", "windowsdesktop-runtime-7.0.3-win-x86.zip", "Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86.cab" }, asked);
-            // Main returns before the cmd processes that unpack the cab and move soarlibTemp end.
-            SpinWait.SpinUntil(() => Names(dir).SequenceEqual(Installed), 30000);
             Assert.Equal(Installed, Names(dir));
             Assert.True(File.Exists(Path.Combine(dir, "soarlib/dotnet.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "soarlib/shared/Microsoft.NETCore.App/7.0.3/System.Private.CoreLib.dll")));
@@ -113,6 +112,18 @@ namespace Selvolio.Tests
             string dir = NewFolder("soarlib/shared/Microsoft.NETCore.App", "WebView2");
 
             Assert.Equal(new[] { "windowsdesktop-runtime-7.0.3-win-x86.zip" }, Run(dir).Asked);
+            Assert.Equal(Installed, Names(dir));
+        }
+
+        [Theory]
+        [InlineData("windowsdesktop-runtime-7.0.3-win-x86.zip", "Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86.cab", "soarlib2.zip")]
+        [InlineData("Microsoft.WebView2.FixedVersionRuntime.123.0.2420.81.x86.cab", "windowsdesktop-runtime-7.0.3-win-x86.zip", "soarlib3.cab")]
+        public void AnArchiveThatCannotBeUnpackedFailsTheRunAndIsKept(string archive, string served, string kept)
+        {
+            string dir = NewFolder();
+
+            Assert.DoesNotContain("完成", Run(dir, archive, served, 1).Output);
+            Assert.True(File.Exists(Path.Combine(dir, kept)));
         }
     }
 }
