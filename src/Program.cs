@@ -82,14 +82,12 @@ namespace Selvolio
                 {
                     // The read buffer is 33554432 bytes, which is 32 * 1024 * 1024, so 32 MiB.
                     byte[] bytes = new byte[33554432];
-                    long bytes_read = 0;
                     int read = net_stream.Read(bytes, 0, bytes.Length);
                     // Read returns 0 only at the end of the stream. A partial read still writes
                     // just the bytes it received.
                     while (read > 0)
                     {
                         local_stream.Write(bytes, 0, read);
-                        bytes_read += read;
                         read = net_stream.Read(bytes, 0, bytes.Length);
                     }
                 }
