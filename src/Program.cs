@@ -25,7 +25,7 @@ namespace Selvolio
             // the rename and del steps miss them.
             string CommonNetFrameworkZipPath = currentDir + "\\soarlib1.zip";
             string DesktopNetFrameworkZipPath = currentDir + "\\soarlib2.zip";
-            string WebViewFrameworkZipPath = currentDir + "\\soarlib3.cab";
+            string WebViewFrameworkCabPath = currentDir + "\\soarlib3.cab";
 
             Console.WriteLine("下載(1/3)");
             if (!Directory.Exists(currentDir + "\\soarlib\\shared\\Microsoft.NETCore.App"))
@@ -40,7 +40,7 @@ namespace Selvolio
             Console.WriteLine("下載(3/3)");
             if (!Directory.Exists(currentDir + "\\WebView2"))
             {
-                DownloadHttpFile(WebViewFrameworkHttpUrl, WebViewFrameworkZipPath);
+                DownloadHttpFile(WebViewFrameworkHttpUrl, WebViewFrameworkCabPath);
             }
 
             Console.WriteLine("解壓縮(1/3)");
